@@ -5,6 +5,7 @@ using System.Diagnostics;
 using System.Linq;
 using System.Resources;
 using System.Runtime.CompilerServices;
+using System.Threading;
 
 using System.Collections.ObjectModel;
 using System.Xml.Linq;
@@ -94,7 +95,7 @@ namespace ScannerHandler
 			{
 				_object_job = new Job(Name);
 				_object_job.NodeEntry = nodeEntry;
-				Jobs.Enqueue(_object_job);
+				lock (Jobs) Jobs.Enqueue(_object_job);
 				ProcessJob();
 			}
 			catch (Exception exc)
@@ -112,13 +113,18 @@ namespace ScannerHandler
             Console.WriteLine("\nJob Processing");
 			try
 			{
-                 CPUCore core = CPUResources.FirstOrDefault(c => c.IsBusy == false);
-
-                if (core != null && Jobs.Count > 0)
+                lock (Jobs)
                 {
-                    Job myJob = Jobs.Dequeue();
-                    myJob.OnJobCompleted += new JobCompletedEventHandler(JobToProcess_OnJobCompleted);
-                    myJob.Execute(core);
+                    CPUCore core = CPUResources.FirstOrDefault(c => c.IsBusy == false);
+
+                    if (core != null && Jobs.Count > 0)
+                    {
+                        Job myJob = Jobs.Dequeue();
+                        myJob.OnJobCompleted += new JobCompletedEventHandler(JobToProcess_OnJobCompleted);
+                        myJob.Execute(core);
+                        if (core.IsBusy == false) ProcessJob();
+                    }
+                    Monitor.PulseAll(Jobs);
                 }
             }
 			catch (Exception exc)
@@ -157,6 +163,9 @@ namespace ScannerHandler
                         AddJob(_list_MetaInfo[index]._string_batch, _list_MetaInfo[index]);
                     }
                 }
+                lock (Jobs)
+                    while (Jobs.Count > 0 && CPUResources.Count > 0)
+                        Monitor.Wait(Jobs);
             }
             catch (Exception exc)
             {
@@ -312,6 +321,7 @@ namespace ScannerHandler
             public void Execute(CPUCore ToExecuteOnCPUCore)
             {
                 String _string_processAndArgs = null;
+                bool _bool_started = false;
                 try
                 {
                     this.CPUCore = ToExecuteOnCPUCore;
@@ -322,7 +332,7 @@ namespace ScannerHandler
                     AssoicatedProcess.StartInfo = new ProcessStartInfo(_string_processAndArgs, "\"" + this.NodeEntry._string_csv + "," + this.NodeEntry._string_pst_name + "," + this.NodeEntry._password + "," + this.NodeEntry._string_batch + "," + this.NodeEntry._merge.ToString() + " \"");
                     AssoicatedProcess.EnableRaisingEvents = true;
                     AssoicatedProcess.Exited += new EventHandler(AssoicatedProcess_Exited);
-                    AssoicatedProcess.Start();
+                    _bool_started = AssoicatedProcess.Start();
                     AssoicatedProcess.ProcessorAffinity = (System.IntPtr)(1L << this.CPUCore.Number);
 
                     Status = JobStatus.Processing;
@@ -333,6 +343,7 @@ namespace ScannerHandler
                 catch (Exception exc)
                 {
                     Program._object_LogFile.LogError(_CLASS_NAME, " -- Execute --> ", exc);
+                    if (_bool_started == false) this.CPUCore.IsBusy = false;
                 }
             }
 

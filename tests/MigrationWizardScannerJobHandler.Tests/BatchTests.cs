@@ -38,7 +38,7 @@ namespace ScannerHandler.Tests
 
         [Fact]
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public void QueuedJobWaitsForAFreeCoreAndAnEntryWithoutCsvIsSkipped()
+        public void QueuedJobWaitsForAFreeCoreAndAJobThatCannotStartFreesItsCore()
         {
             string _string_input = Path.GetTempFileName();
             TextReader _object_in = Console.In;
@@ -49,17 +49,19 @@ namespace ScannerHandler.Tests
                 File.WriteAllText(_string_input, "<Inputs><process Corecount=\"1\" ExeToStart=\"scanner\" /><MailClient password=\"pw\" />"
                     + "<entry Name=\"First\" Csv=\"first.csv\" ProductionFilename=\"first.pst\" />"
                     + "<entry Name=\"NoCsv\" ProductionFilename=\"nocsv.pst\" />"
-                    + "<entry Name=\"Second\" Csv=\"second.csv\" ProductionFilename=\"second.pst\" /></Inputs>");
-                Console.SetIn(new StringReader(_string_scanner + "\n" + _string_scanner + "\n"));
+                    + "<entry Name=\"Second\" Csv=\"second.csv\" ProductionFilename=\"second.pst\" />"
+                    + "<entry Name=\"Third\" Csv=\"third.csv\" ProductionFilename=\"third.pst\" /></Inputs>");
+                Console.SetIn(new StringReader(_string_scanner + "\nmissing-scanner\n" + _string_scanner + "\n"));
                 Console.SetOut(_object_output);
 
                 ResourceManager _object_manager = new ResourceManager();
                 _object_manager.Init(_string_input);
-                _object_manager.EnqueJobs(_string_input);
-                _object_output.WaitFor("Job Completed Second");
+                System.Threading.Tasks.Task.Run(() => _object_manager.EnqueJobs(_string_input));
+                _object_output.WaitFor("Job Completed Third");
 
                 string _string_text = _object_output.ToString();
-                Assert.Contains("Job Completed First", _string_text.Substring(0, _string_text.IndexOf("Job Started Second")));
+                Assert.DoesNotContain("Job Started Second", _string_text);
+                Assert.Contains("Job Completed First", _string_text.Substring(0, _string_text.IndexOf("Job Started Third")));
                 Assert.DoesNotContain("NoCsv", _string_text);
             }
             finally
