@@ -303,7 +303,7 @@ namespace ScannerHandler
             #region Public - Properties
             public string Name { get; private set; }
             public JobStatus Status;
-            public Process AssoicatedProcess;
+            public Process AssociatedProcess;
             public DateTime StartedOn { get; private set; }
             public DateTime CompletedOn { get; private set; }
             public CPUCore CPUCore;
@@ -326,14 +326,14 @@ namespace ScannerHandler
                 {
                     this.CPUCore = ToExecuteOnCPUCore;
                     this.CPUCore.IsBusy = true;
-                    AssoicatedProcess = new Process();
+                    AssociatedProcess = new Process();
                     Console.WriteLine("-- Enter the Process to start");
                     _string_processAndArgs = Console.ReadLine();
-                    AssoicatedProcess.StartInfo = new ProcessStartInfo(_string_processAndArgs, "\"" + this.NodeEntry._string_csv + "," + this.NodeEntry._string_pst_name + "," + this.NodeEntry._password + "," + this.NodeEntry._string_batch + "," + this.NodeEntry._merge.ToString() + " \"");
-                    AssoicatedProcess.EnableRaisingEvents = true;
-                    AssoicatedProcess.Exited += new EventHandler(AssoicatedProcess_Exited);
-                    _bool_started = AssoicatedProcess.Start();
-                    AssoicatedProcess.ProcessorAffinity = (System.IntPtr)(1L << this.CPUCore.Number);
+                    AssociatedProcess.StartInfo = new ProcessStartInfo(_string_processAndArgs, "\"" + this.NodeEntry._string_csv + "," + this.NodeEntry._string_pst_name + "," + this.NodeEntry._password + "," + this.NodeEntry._string_batch + "," + this.NodeEntry._merge.ToString() + " \"");
+                    AssociatedProcess.EnableRaisingEvents = true;
+                    AssociatedProcess.Exited += new EventHandler(AssociatedProcess_Exited);
+                    _bool_started = AssociatedProcess.Start();
+                    AssociatedProcess.ProcessorAffinity = (System.IntPtr)(1L << this.CPUCore.Number);
 
                     Status = JobStatus.Processing;
                     StartedOn = DateTime.Now;
@@ -353,7 +353,7 @@ namespace ScannerHandler
             #endregion
             #region Private - Methods
             [MethodImpl(MethodImplOptions.NoInlining)]
-            void AssoicatedProcess_Exited(object sender, EventArgs e)
+            void AssociatedProcess_Exited(object sender, EventArgs e)
             {
                 try
                 {
@@ -365,7 +365,7 @@ namespace ScannerHandler
                 }
                 catch (Exception exc)
                 {
-                    Program._object_LogFile.LogError(_CLASS_NAME, " -- AssoicatedProcess_Exited --> ", exc);
+                    Program._object_LogFile.LogError(_CLASS_NAME, " -- AssociatedProcess_Exited --> ", exc);
                 }
             }
             #endregion
