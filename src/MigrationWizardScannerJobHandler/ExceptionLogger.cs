@@ -12,7 +12,7 @@ namespace Logger
         private string _string_name;
         #endregion
 
-        #region Public - Contructor
+        #region Public - Constructor
         [MethodImpl(MethodImplOptions.NoInlining)]
         public ExceptionLogger(string Name)
         {

@@ -258,7 +258,7 @@ namespace ScannerHandler
 
         public class CPUCore
         {
-            #region Public - Contructor
+            #region Public - Constructor
             [MethodImpl(MethodImplOptions.NoInlining)]
             public CPUCore(int Number)
             {
@@ -290,7 +290,7 @@ namespace ScannerHandler
             #region Private Fields
             private string _CLASS_NAME = " Job ";
             #endregion
-            #region Public - Contructor
+            #region Public - Constructor
             [MethodImpl(MethodImplOptions.NoInlining)]
             public Job(string Name)
             {
