@@ -150,17 +150,17 @@ namespace ScannerHandler
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void EnqueJobs(string fileName)
         {
-            List<NodeEntry> _list_MetaInfo = null; 
+            List<NodeEntry> _list_NodeEntries = null; 
 
             try
             {
-                _list_MetaInfo = ProcessXml(fileName);
-                if (_list_MetaInfo != null)
+                _list_NodeEntries = ProcessXml(fileName);
+                if (_list_NodeEntries != null)
                 {
-                    for (int index = 0; index < _list_MetaInfo.Count; index++)
+                    for (int index = 0; index < _list_NodeEntries.Count; index++)
                     {
                         
-                        AddJob(_list_MetaInfo[index]._string_batch, _list_MetaInfo[index]);
+                        AddJob(_list_NodeEntries[index]._string_batch, _list_NodeEntries[index]);
                     }
                 }
                 lock (Jobs)
@@ -203,7 +203,7 @@ namespace ScannerHandler
         List<NodeEntry> ProcessXml(string xmlfile)
         {
             XDocument _object_xdoc = null;
-            List<NodeEntry> _object_nodeentry = null;
+            List<NodeEntry> _list_NodeEntries = null;
             IEnumerable<XElement> _object_archives = null;
             NodeEntry internalNodeEntry = null;
             XElement _object_mailclient = null;
@@ -211,7 +211,7 @@ namespace ScannerHandler
             try
             {
                 _object_xdoc = XDocument.Load(xmlfile);
-                _object_nodeentry = new List<NodeEntry>();
+                _list_NodeEntries = new List<NodeEntry>();
 
                 _object_mailclient = _object_xdoc.Descendants("Inputs").Descendants("MailClient").FirstOrDefault();
 
@@ -227,7 +227,7 @@ namespace ScannerHandler
                         internalNodeEntry._string_csv = _object_node.Attribute("Csv").Value;
                         internalNodeEntry._string_pst_name = _object_node.Attribute("ProductionFilename").Value;
                         internalNodeEntry._password = _object_mailclient.Attribute("password").Value;
-                        _object_nodeentry.Add(internalNodeEntry);
+                        _list_NodeEntries.Add(internalNodeEntry);
                     }
                     catch (Exception exc)
                     {
@@ -240,7 +240,7 @@ namespace ScannerHandler
                 Program._object_LogFile.LogError(_CLASS_NAME, " -- ProcessXml --> ", exc);
             }
 
-            return _object_nodeentry;
+            return _list_NodeEntries;
         }
         #endregion
         public enum JobStatus
